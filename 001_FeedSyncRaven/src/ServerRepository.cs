@@ -1,0 +1,253 @@
+namespace FeedSync.Raven
+{
+    using System;
+    using System.Collections.Generic;
+    using System.Linq;
+    using Raven.Client;
+    using Raven.Client.Document;
+    using Raven.Database.Indexing;
+
+    /// <summary>
+    /// Keeps payload documents in a RavenDB server in step with Sync records; each payload's
+    /// metadata holds the id of its Sync.
+    /// </summary>
+    public class ServerRepository<T> : IRepository<T>
+    {
+        private RepositoryStrategy<T, ServerConfiguration> strategy;
+
+        /// <summary>
+        /// Indexes are created at construction, so the store must be reachable and initialised
+        /// before this runs.
+        /// </summary>
+        public ServerRepository(DocumentStore store, ServerConfiguration configuration = null)
+        {
+            Guard.NotNull(() => store);
+
+            this.Store = store;
+
+            this.strategy = new RepositoryStrategy<T, ServerConfiguration>(new ServerStoreActions(store), configuration);
+            this.strategy.CreateIndexes();
+        }
+
+        public DocumentStore Store { get; private set; }
+
+        public ServerConfiguration Configuration
+        {
+            get { return this.strategy.Configuration; }
+        }
+
+        public void Add(Sync<T> value)
+        {
+            using (var session = this.Store.OpenSession())
+            {
+                session.Store(value);
+
+                // Do not create a document for the payload if this sync contains conflicts
+                // Client logic should attempt to resolve the conflict or not synchronise until
+                // the conflict is resolved.
+                if (!value.HasConflicts)
+                {
+                    // The stored payload is a clone so that storing it does not tie the Sync's own
+                    // Payload object to a second document.
+                    var payload = this.strategy.DeepClone(value.Payload);
+
+                    // A null id lets the store assign a fresh document id rather than reuse one
+                    // carried by the incoming payload.
+                    this.strategy.SetDocumentId(payload, null);
+                    this.StorePayload(session, payload, value.Id);
+                }
+
+                // The Sync record is saved even when the payload is skipped because of conflicts.
+                session.SaveChanges();
+            }
+        }
+
+        public void Update(Sync<T> value, bool resolveConflicts = false)
+        {
+            using (var session = this.Store.OpenSession())
+            {
+                session.Store(value);
+                // The Sync is saved before the payload lookup, so it persists even if the payload
+                // update later throws.
+                session.SaveChanges();
+
+                // Do not attempt to merge changes if this sync contains conflicts, also do not
+                // create a document - Client logic should attempt to resolve the conflict.
+                if (!value.HasConflicts)
+                {
+                    var payloadQuery = this.strategy.SyncStore.GetDocumentBySyncIdQuery(value.Id);
+                    // The index may be stale, so a miss here is not yet taken to mean the payload
+                    // is absent.
+                    var payload = session.LuceneQuery<T>(payloadQuery.IndexName).Where(payloadQuery.WhereClause).FirstOrDefault();
+
+                    this.ProcessPayloadUpdate(session, value, payloadQuery, payload, retryIfNull: true);
+                }
+            }
+        }
+
+        /// <summary>
+        /// Applies a Sync to its payload document: deletes it, replaces it, or creates it when
+        /// still missing after one index-waiting retry.
+        /// </summary>
+        private void ProcessPayloadUpdate(IDocumentSession session, Sync<T> value, QueryInfo query, T payload, bool retryIfNull)
+        {
+            if (payload != null)
+            {
+                // Update the document with the sync information
+                if (value.Deleted)
+                {
+                    // Sync metadata is set before deleting so the deletion carries the sync id and
+                    // is marked as coming from synchronisation.
+                    var metadata = session.GetMetadataFor(payload).AsSyncMetadata();
+                    metadata.SyncId = value.Id;
+                    metadata.IsSyncUpdate = true;
+
+                    session.Delete(payload);
+                    session.SaveChanges();
+                }
+                else
+                {
+                    // Create a new instance or RavenDB will update the payload and also the conflict document
+                    var newPayload = this.strategy.DeepClone(value.Payload);
+                    // The replacement keeps the existing document id so it overwrites the same
+                    // document.
+                    this.strategy.SetDocumentId(newPayload, this.strategy.GetDocumentId(payload));
+                    using (var secondSession = this.Store.OpenSession())
+                    {
+                        secondSession.Store(newPayload);
+
+                        var originalMetadata = session.GetMetadataFor(payload).AsSyncMetadata();
+                        var metadata = secondSession.GetMetadataFor(newPayload).AsSyncMetadata();
+
+                        // Copying the original metadata keeps the link to the Sync on the
+                        // replacement document.
+                        originalMetadata.CopyTo(metadata);
+                        metadata.IsSyncUpdate = true;
+
+                        secondSession.SaveChanges();
+                    }
+                }
+            }
+            else if (payload == null)
+            {
+                if (retryIfNull)
+                {
+                    // Second attempt waits for the index to catch up to now, bounded by
+                    // MaxIndexWait, before concluding the payload is missing.
+                    payload = session.LuceneQuery<T>(query.IndexName)
+                        .WaitForNonStaleResultsAsOfNow(this.Configuration.MaxIndexWait)
+                        .Where(query.WhereClause)
+                        .FirstOrDefault();
+
+                    // retryIfNull false stops the recursion after one more pass.
+                    this.ProcessPayloadUpdate(session, value, query, payload, retryIfNull: false);
+                }
+                else
+                {
+                    // Still missing after waiting: a new payload document is created and linked to
+                    // the Sync.
+                    payload = this.strategy.DeepClone(value.Payload);
+                    this.strategy.SetDocumentId(payload, null);
+                    this.StorePayload(session, payload, value.Id);
+                }
+            }
+        }
+
+        public Sync<T> Get(string id)
+        {
+            using (var session = this.Store.OpenSession())
+            {
+                var sync = session.Load<Sync<T>>(id);
+                return sync;
+            }
+        }
+
+        /// <summary>
+        /// Changes since LastEtag are payloads mapped to their Sync records, followed by Sync
+        /// records of deletions.
+        /// </summary>
+        public IEnumerable<Sync<T>> GetChanges()
+        {
+            using (var session = this.Store.OpenSession())
+            {
+                var changesQuery = this.strategy.SyncStore.GetChangesQuery(this.strategy.Configuration.LastEtag);
+                // The query is deferred, so it runs only when the caller enumerates, after this
+                // session has been disposed.
+                var changes = session.LuceneQuery<T>(changesQuery.IndexName)
+                    .Where(changesQuery.WhereClause)
+                    .Select(payload => this.GetSync(session, payload))
+                    .Where(sync => sync != null);
+
+                var deletesQuery = this.strategy.SyncStore.GetDeletesQuery(this.strategy.Configuration.LastEtag);
+                var deletes = session.LuceneQuery<Sync<T>>(deletesQuery.IndexName)
+                    .Where(deletesQuery.WhereClause);
+
+                return changes.Concat(deletes);
+            }
+        }
+
+        public IEnumerable<Sync<T>> GetConflicts()
+        {
+            using (var session = this.Store.OpenSession())
+            {
+                var changesQuery = this.strategy.SyncStore.GetConflictsQuery();
+                var changes = session.LuceneQuery<Sync<T>>(changesQuery.IndexName)
+                    .Where(changesQuery.WhereClause);
+
+                return changes;
+            }
+        }
+
+        public IList<Sync<T>> Merge(IEnumerable<Sync<T>> items)
+        {
+            throw new NotSupportedException();
+        }
+
+        public bool SupportsMerge
+        {
+            get { return false; }
+        }
+
+        public override string ToString()
+        {
+            return this.Store.Url;
+        }
+
+        /// <summary>
+        /// Returns the Sync linked to a payload, first giving it a sync id when metadata lacks one.
+        /// </summary>
+        private Sync<T> GetSync(IDocumentSession session, T payload)
+        {
+            var metadata = session.GetMetadataFor(payload).AsSyncMetadata();
+            if (metadata.HasSyncId)
+            {
+                var sync = session.Load<Sync<T>>(metadata.SyncId);
+                return sync;
+            }
+
+            // The document does not yet have the correct sync id - RavenDB does not import metadata like sync id
+            // by default - See http://issues.hibernatingrhinos.com/issue/RavenDB-671
+            metadata.IsSyncUpdate = false;
+            session.SaveChanges();
+
+            metadata = session.GetMetadataFor(payload).AsSyncMetadata();
+            var newSync = session.Load<Sync<T>>(metadata.SyncId);
+
+            return newSync;
+        }
+
+        /// <summary>
+        /// Store the payload in the sync indicating that the changes have been synchronised.
+        /// </summary>
+        private void StorePayload(IDocumentSession session, T payload, string syncId)
+        {
+            session.Store(payload);
+
+            var metadata = session.GetMetadataFor(payload).AsSyncMetadata();
+            metadata.SyncId = syncId;
+            metadata.IsSyncUpdate = true;
+
+            session.SaveChanges();
+        }
+    }
+}
