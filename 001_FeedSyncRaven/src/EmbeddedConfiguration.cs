@@ -8,7 +8,7 @@ namespace FeedSync.Raven
         {
             // Defaults to the current Windows account name, used as author of Sync records created
             // or updated here.
-            this.DeviceAuthor = WindowsIdentity.GetCurrent(TokenAccessLevels.Read).Name;
+            this.DeviceAuthor = WindowsIdentity.GetCurrent().Name;
         }
 
         public string DeviceAuthor { get; set; }

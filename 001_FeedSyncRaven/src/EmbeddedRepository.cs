@@ -3,9 +3,9 @@ namespace FeedSync.Raven
     using System;
     using System.Collections.Generic;
     using System.Linq;
-    using Raven.Client;
-    using Raven.Client.Document;
-    using Raven.Database.Indexing;
+    using global::Raven.Client;
+    using global::Raven.Client.Document;
+    using global::Raven.Database.Indexing;
 
     /// <summary>
     /// Keeps payload documents in an embedded RavenDB store in step with Sync records; local edits
@@ -72,7 +72,7 @@ namespace FeedSync.Raven
                 // create a document - Client logic should attempt to resolve the conflict.
                 if (!value.HasConflicts)
                 {
-                    var payloadQuery = this.strategy.SyncStore.GetDocumentBySyncIdQuery(value.Id);
+                    var payloadQuery = this.strategy.SyncStore.QueryDocumentBySyncId(value.Id);
                     // The index may be stale, so a miss here is not yet taken to mean the payload
                     // is absent.
                     var payload = session.LuceneQuery<T>(payloadQuery.IndexName).Where(payloadQuery.WhereClause).FirstOrDefault();
@@ -178,7 +178,7 @@ namespace FeedSync.Raven
         {
             using (var session = this.Store.OpenSession())
             {
-                var changesQuery = this.strategy.SyncStore.GetConflictsQuery();
+                var changesQuery = this.strategy.SyncStore.QueryConflicts();
                 var changes = session.LuceneQuery<Sync<T>>(changesQuery.IndexName)
                     .Where(changesQuery.WhereClause);
 
@@ -231,6 +231,7 @@ namespace FeedSync.Raven
                     // The Sync is saved in its own session, apart from the session holding the
                     // payload.
                     this.StoreSync(sync);
+                    session.SaveChanges();
                 }
 
                 return sync;

@@ -2,11 +2,13 @@ namespace FeedSync.Raven
 {
     using System;
     using System.Reflection;
-    using Raven.Client.Document;
-    using Raven.Database.Indexing;
+    using global::Raven.Client.Document;
+    using global::Raven.Database.Indexing;
 
     internal partial class EmbeddedStoreActions : IStoreActions
     {
+        private readonly DocumentStore store;
+
         public EmbeddedStoreActions(DocumentStore store)
         {
             this.store = store;

@@ -139,6 +139,24 @@ namespace FeedSync.Raven
             };
         }
 
+        public QueryInfo GetChangesQuery(string sinceEtag = null)
+        {
+            return new QueryInfo
+            {
+                IndexName = new FeedSync_DocByEtag().IndexName,
+                WhereClause = string.IsNullOrEmpty(sinceEtag) ? "" : "Etag:{" + sinceEtag + " TO NULL}"
+            };
+        }
+
+        public QueryInfo GetDeletesQuery(string sinceEtag = null)
+        {
+            return new QueryInfo
+            {
+                IndexName = new FeedSync_SyncDeleteByEtag().IndexName,
+                WhereClause = string.IsNullOrEmpty(sinceEtag) ? "" : "Etag:{" + sinceEtag + " TO NULL}"
+            };
+        }
+
         public QueryInfo QueryConflicts()
         {
             return new QueryInfo
@@ -159,7 +177,9 @@ namespace FeedSync.Raven
                 new FeedSync_DocBySyncId(),
                 new FeedSync_SyncByEtag(),
                 new FeedSync_SyncConflict(),
-                new FeedSync_DocNoSync()
+                new FeedSync_DocNoSync(),
+                new FeedSync_DocByEtag(),
+                new FeedSync_SyncDeleteByEtag()
             };
         }
 
@@ -194,7 +214,7 @@ namespace FeedSync.Raven
                     Map = string.Format(@"
 						from doc in docs 
 						where doc[""@metadata""][""Raven-Clr-Type""] == ""{0}"" && doc[""@metadata""][""FeedSync-SyncId""] == null
-						select new {{ Etag = doc[""@metadata""][""@etag""] }};", typeof(Sync<T>).ToRavenClrType()),
+						select new {{ Etag = doc[""@metadata""][""@etag""], DocumentType = doc[""@metadata""][""Raven-Clr-Type""] }};", typeof(T).ToRavenClrType()),
                 };
             }
 
@@ -205,9 +225,47 @@ namespace FeedSync.Raven
             }
         }
 
+        public class FeedSync_DocByEtag : AbstractIndexCreationTask
+        {
+            public override IndexDefinition CreateIndexDefinition()
+            {
+                return new IndexDefinition
+                {
+                    Map = string.Format(@"
+						from doc in docs 
+						where doc[""@metadata""][""Raven-Clr-Type""] == ""{0}"" 
+						select new {{ Etag = doc[""@metadata""][""@etag""] }};", typeof(T).ToRavenClrType()),
+                };
+            }
+
+            public override string IndexName
+            {
+                get { return base.IndexName + PayloadIndexSuffix; }
+            }
+        }
+
         #endregion
 
         #region Sync indexes
+
+        public class FeedSync_SyncDeleteByEtag : AbstractIndexCreationTask
+        {
+            public override IndexDefinition CreateIndexDefinition()
+            {
+                return new IndexDefinition
+                {
+                    Map = string.Format(@"
+						from doc in docs 
+						where doc[""@metadata""][""Raven-Clr-Type""] == ""{0}"" && doc[""@metadata""][""FeedSync-DocumentClrType""] == ""{1}"" 
+						select new {{ Etag = doc[""@metadata""][""@etag""] }};", typeof(Sync<T>).ToRavenClrType(), typeof(T).ToRavenClrType()),
+                };
+            }
+
+            public override string IndexName
+            {
+                get { return base.IndexName + PayloadIndexSuffix; }
+            }
+        }
 
         public class FeedSync_SyncByEtag : AbstractIndexCreationTask
         {

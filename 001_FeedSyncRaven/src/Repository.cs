@@ -41,7 +41,7 @@ namespace FeedSync.Raven
             Guard.NotNull(() => store, store);
 
             Store = store;
-            strategy = new RepositoryStrategy<T, Configuration>(store, configuration);
+            strategy = new RepositoryStrategy<T, Configuration>(new ServerStoreActions(store), configuration);
             
             // Indexes are created on every construction, so every lookup below can name its index
             // without checking that it exists.
@@ -101,7 +101,7 @@ namespace FeedSync.Raven
         /// <summary>
         /// Updates the specified value.
         /// </summary>
-        public void Update(Sync<T> value)
+        public void Update(Sync<T> value, bool resolveConflicts = false)
         {
             // The sync record is saved first and on its own; the payload lookup below runs after
             // this save.

@@ -6,6 +6,7 @@ namespace FeedSync.Raven
     #region Using Directives
 
     using System;
+    using System.Linq;
     using System.Linq.Expressions;
     using System.Reflection;
     using global::Raven.Client;
@@ -21,7 +22,7 @@ namespace FeedSync.Raven
     /// A RavenDB based feed and sync repository.
     /// </summary>
     /// <typeparam name="T"></typeparam>
-    internal class RepositoryStrategy<T, TConfiguration> where TConfiguration : Configuration, new()
+    internal class RepositoryStrategy<T, TConfiguration> where TConfiguration : ConfigurationBase, new()
     {
         #region Public Constructor
 
@@ -29,7 +30,7 @@ namespace FeedSync.Raven
         /// Initializes an instance of the repository
         /// </summary>
         /// <exception cref="ArgumentNullException">If <paramref name="store"/> is <see langword="null" />.</exception>
-        public RepositoryStrategy(DocumentStore store, TConfiguration configuration = null)
+        public RepositoryStrategy(IStoreActions store, TConfiguration configuration = null)
         {
             // Throws ArgumentNullException when store is null.
             Guard.NotNull(() => store, store);
@@ -59,7 +60,7 @@ namespace FeedSync.Raven
         /// Gets the store.
         /// </summary>
         /// <value>The  store.</value>
-        public DocumentStore Store { get; private set; }
+        public IStoreActions Store { get; private set; }
 
         /// <summary>
         /// Gets the sync information store associated with type, . This property helps encapsulate all 
@@ -88,10 +89,7 @@ namespace FeedSync.Raven
 
         public void CreateIndexes()
         {
-            foreach (var task in SyncStore.Indexes)
-            {
-                task.Execute(Store);
-            }
+            Store.PutIndexes(SyncStore.Indexes.Select(task => new IndexInfo { Name = task.IndexName, Map = task.CreateIndexDefinition().Map }));
         }
 
         /// <summary>
@@ -107,7 +105,7 @@ namespace FeedSync.Raven
         {
             // Uses the store's conventions, so the identity property found matches the one the
             // client uses.
-            PropertyInfo identityProperty = Store.Conventions.GetIdentityProperty(typeof (T));
+            PropertyInfo identityProperty = Store.GetIdentityProperty(typeof (T));
             if (identityProperty == null)
             {
                 throw new NotSupportedException("Identity property not found.");

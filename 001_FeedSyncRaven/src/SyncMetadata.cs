@@ -32,7 +32,9 @@ namespace FeedSync.Raven
                      SyncIdProperty = Prefix + "SyncId",
                      SequenceProperty = Prefix + "Sequence",
                      DocumentTypeProperty = Prefix + "DocumentType",
-                     IsSyncUpdateProperty = Prefix + "IsSyncUpdate";
+                     IsSyncUpdateProperty = Prefix + "IsSyncUpdate",
+                     DocumentVersionProperty = Prefix + "DocumentVersion",
+                     SyncVersionProperty = Prefix + "SyncVersion";
 
         #endregion
         
@@ -91,6 +93,18 @@ namespace FeedSync.Raven
         {
             get { return Metadata.Value<string>(DocumentTypeProperty); }
             set { Metadata[DocumentTypeProperty] = value; }
+        }
+
+        internal int DocumentVersion
+        {
+            get { return Metadata.Value<int?>(DocumentVersionProperty) ?? 0; }
+            set { Metadata[DocumentVersionProperty] = value; }
+        }
+
+        internal int SyncVersion
+        {
+            get { return Metadata.Value<int?>(SyncVersionProperty) ?? 0; }
+            set { Metadata[SyncVersionProperty] = value; }
         }
 
         #endregion

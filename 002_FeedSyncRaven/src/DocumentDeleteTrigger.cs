@@ -40,7 +40,7 @@ namespace FeedSync.Raven
 					// deletes add a history entry.
 					if (!metadata.IsSyncUpdate)
 					{
-						sync = sync.Delete(Thread.CurrentPrincipal.Identity.Name, DateTimeOffset.UtcNow);
+						sync = (JsonSync)sync.Delete(Thread.CurrentPrincipal.Identity.Name, DateTimeOffset.UtcNow);
 						// The last content is kept as the payload so the deletion still carries
 						// the document.
 						sync.Payload = deletedDocument.Value.DataAsJson;

@@ -57,7 +57,7 @@ namespace FeedSync.Raven
                     return;
                 }
 				var sync = storedDocument.ToSync();
-				sync = sync.Update(GetCurrentUser(), DateTimeOffset.UtcNow);
+				sync = (JsonSync)sync.Update(GetCurrentUser(), DateTimeOffset.UtcNow);
 				sync.Payload = document;
 
 				Database.Put(storedDocument.Key, null, JObject.FromObject(sync), storedDocument.Metadata, transaction);

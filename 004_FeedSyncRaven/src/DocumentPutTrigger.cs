@@ -121,7 +121,7 @@ namespace FeedSync.Raven
 
         private string CreateSyncClrType(string documentClrType)
         {
-            var result = TypeExtensions.ToRavenString(typeof(Sync<>));
+            var result = TypeExtensions.ToRavenClrType(typeof(Sync<>));
             // The generic placeholder is replaced by the document's own CLR type, so the record is
             // typed as a Sync of that type.
             result = result.Replace("[, FeedSync]", "[" + documentClrType + "]");

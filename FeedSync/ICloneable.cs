@@ -1,0 +1,7 @@
+namespace FeedSync
+{
+    public interface ICloneable<T>
+    {
+        T Clone();
+    }
+}
