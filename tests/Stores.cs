@@ -34,6 +34,13 @@ namespace FeedSync.Raven.Tests
             return Sync<Item>.Create(id, "remote", DateTimeOffset.UtcNow, new Item { Title = title });
         }
 
+        public static Sync<Item> Conflicted(string id)
+        {
+            var sync = Received(id, "x");
+            sync.Conflicts.Add(Received(id, "y"));
+            return sync;
+        }
+
         /// <summary>
         /// Stores a new item locally and returns its metadata after the save.
         /// </summary>
