@@ -32,8 +32,10 @@ namespace FeedSync.Raven.Tests
             Assert.Equal("new", Stores.Linked(this.store, "n").Single().Title);
 
             repository.Update(edited.Delete("remote", DateTimeOffset.UtcNow));
+            repository.Update(Stores.Received("d", "gone").Delete("remote", DateTimeOffset.UtcNow));
 
             Assert.Empty(Stores.Linked(this.store, "s"));
+            Assert.Empty(Stores.Linked(this.store, "d"));
             Assert.True(repository.Get("s").Deleted);
         }
 

@@ -132,7 +132,7 @@ namespace FeedSync.Raven
 
                     this.ProcessPayloadUpdate(session, value, query, payload, retryIfNull: false);
                 }
-                else
+                else if (!value.Deleted)
                 {
                     payload = this.strategy.DeepClone(value.Payload);
                     this.strategy.SetDocumentId(payload, null);
@@ -159,8 +159,8 @@ namespace FeedSync.Raven
             using (var session = this.Store.OpenSession())
             {
                 var changesQuery = this.strategy.SyncStore.GetChangesQuery(this.strategy.Configuration.LastEtag);
-                // The query is deferred, so it runs only when the caller enumerates, after this
-                // session has been disposed.
+                // The queries run, and payloads get their Sync records, before this session is
+                // disposed.
                 var changes = session.LuceneQuery<T>(changesQuery.IndexName)
                     .Where(changesQuery.WhereClause)
                     .Select(payload => this.GetSync(session, payload))
@@ -170,7 +170,7 @@ namespace FeedSync.Raven
                 var deletes = session.LuceneQuery<Sync<T>>(deletesQuery.IndexName)
                     .Where(deletesQuery.WhereClause);
 
-                return changes.Concat(deletes);
+                return changes.Concat(deletes).ToList();
             }
         }
 
@@ -182,7 +182,7 @@ namespace FeedSync.Raven
                 var changes = session.LuceneQuery<Sync<T>>(changesQuery.IndexName)
                     .Where(changesQuery.WhereClause);
 
-                return changes;
+                return changes.ToList();
             }
         }
 

@@ -180,9 +180,9 @@ namespace FeedSync.Raven
                         .FirstOrDefault();
                     ProcessPayloadUpdate(session, value, query, payload, retryIfNull: false);
                 }
-                else
+                else if (!value.Deleted)
                 {
-                    // The document really won't be found, just store it. 
+                    // The document really won't be found, just store it, unless the item was deleted.
                     // It has no SyncId, so subsequent updates will register as a conflict.
 
                     payload = strategy.DeepClone(value.Payload);
@@ -209,8 +209,8 @@ namespace FeedSync.Raven
         /// </summary>
         public IEnumerable<Sync<T>> GetChanges()
         {
-            // The query below is built lazily, but the session is disposed when this method
-            // returns, before the caller enumerates it.
+            // The query is run before the session is disposed, so the caller gets the records as
+            // they are now.
             using (var session = Store.OpenSession())
             {
                 // Processes RavenDB documents that have no sync metadata so they can be processed.
@@ -221,7 +221,8 @@ namespace FeedSync.Raven
                 var query = strategy.SyncStore.QueryChanges(strategy.Configuration.LastEtag);
 
                 return session.LuceneQuery<Sync<T>>(query.IndexName)
-                    .Where(query.WhereClause);
+                    .Where(query.WhereClause)
+                    .ToList();
             }
         }
 
@@ -235,7 +236,8 @@ namespace FeedSync.Raven
                 var query = strategy.SyncStore.QueryConflicts();
 
                 return session.LuceneQuery<Sync<T>>(query.IndexName)
-                    .Where(query.WhereClause);
+                    .Where(query.WhereClause)
+                    .ToList();
             }
         }
 

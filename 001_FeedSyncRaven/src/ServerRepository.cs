@@ -142,10 +142,10 @@ namespace FeedSync.Raven
                     // retryIfNull false stops the recursion after one more pass.
                     this.ProcessPayloadUpdate(session, value, query, payload, retryIfNull: false);
                 }
-                else
+                else if (!value.Deleted)
                 {
                     // Still missing after waiting: a new payload document is created and linked to
-                    // the Sync.
+                    // the Sync, unless the item was deleted.
                     payload = this.strategy.DeepClone(value.Payload);
                     this.strategy.SetDocumentId(payload, null);
                     this.StorePayload(session, payload, value.Id);
@@ -171,8 +171,8 @@ namespace FeedSync.Raven
             using (var session = this.Store.OpenSession())
             {
                 var changesQuery = this.strategy.SyncStore.GetChangesQuery(this.strategy.Configuration.LastEtag);
-                // The query is deferred, so it runs only when the caller enumerates, after this
-                // session has been disposed.
+                // The queries run, and payloads get their Sync records, before this session is
+                // disposed.
                 var changes = session.LuceneQuery<T>(changesQuery.IndexName)
                     .Where(changesQuery.WhereClause)
                     .Select(payload => this.GetSync(session, payload))
@@ -182,7 +182,7 @@ namespace FeedSync.Raven
                 var deletes = session.LuceneQuery<Sync<T>>(deletesQuery.IndexName)
                     .Where(deletesQuery.WhereClause);
 
-                return changes.Concat(deletes);
+                return changes.Concat(deletes).ToList();
             }
         }
 
@@ -194,7 +194,7 @@ namespace FeedSync.Raven
                 var changes = session.LuceneQuery<Sync<T>>(changesQuery.IndexName)
                     .Where(changesQuery.WhereClause);
 
-                return changes;
+                return changes.ToList();
             }
         }
 
