@@ -34,13 +34,16 @@ namespace FeedSync.Raven
 				if (metadata.HasSyncId)
 				{
 					var storedDocument = Database.Get(metadata.SyncId, transaction);
+					// A record that is gone has nothing left to mark.
+					if (storedDocument == null)
+						return;
 					var sync = storedDocument.ToSync();
 
 					// A delete that came in as a sync update is not recorded again; only local
 					// deletes add a history entry.
 					if (!metadata.IsSyncUpdate)
 					{
-						sync = (JsonSync)sync.Delete(Thread.CurrentPrincipal.Identity.Name, DateTimeOffset.UtcNow);
+						sync = (JsonSync)sync.Delete(DocumentPutTrigger.GetCurrentUser(), DateTimeOffset.UtcNow);
 						// The last content is kept as the payload so the deletion still carries
 						// the document.
 						sync.Payload = deletedDocument.Value.DataAsJson;

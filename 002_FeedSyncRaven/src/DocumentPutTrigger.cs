@@ -85,7 +85,7 @@ namespace FeedSync.Raven
 			Database.Put(sync.Id, null, JObject.FromObject(sync), syncMetadata, transaction);
 		}
 
-		static string GetCurrentUser()
+		internal static string GetCurrentUser()
 		{
 			var logicalCallContext = (IPrincipal)CallContext.LogicalGetData("User");
 			if (logicalCallContext != null)

@@ -33,12 +33,20 @@ namespace FeedSync.Raven
                     using (SyncContext.Enter())
                     {
                         var syncDocument = Database.Get(metadata.SyncId, transaction);
+                        // A record that is gone has nothing left to mark.
+                        if (syncDocument == null)
+                            return;
                         var sync = syncDocument.ToSync();
 
                         // Deletes that come from a sync update leave the sync record untouched.
                         if (!metadata.IsSyncUpdate)
                         {
-                            sync = (JsonSync)sync.Delete(Thread.CurrentPrincipal.Identity.Name, DateTime.UtcNow);
+                            // An anonymous or missing principal gives the machine's name, as the
+                            // other bundles' user lookup does.
+                            var principal = Thread.CurrentPrincipal;
+                            var author = principal != null && !string.IsNullOrEmpty(principal.Identity.Name)
+                                ? principal.Identity.Name : Environment.MachineName;
+                            sync = (JsonSync)sync.Delete(author, DateTime.UtcNow);
                             // The sync record keeps the last content and CLR type of the deleted
                             // document.
                             sync.Payload = document.DataAsJson;

@@ -39,12 +39,15 @@ namespace FeedSync.Raven
                     {
                         var syncId = documentMetadata.SyncId;
                         var sync = Database.Get(syncId, transaction);
+                        // A record that is gone has nothing left to mark.
+                        if (sync == null)
+                            return;
                         var syncDocument = sync.ToSync();
 
                         // is not metadata update, we need to make the sync document into delete operation
                         if (documentMetadata.IsSyncUpdate == false)
                         {
-                            syncDocument = (JsonSync)syncDocument.Delete(Thread.CurrentPrincipal.Identity.Name, DateTime.UtcNow);
+                            syncDocument = (JsonSync)syncDocument.Delete(DocumentPutTrigger.GetCurrentUser(), DateTime.UtcNow);
                             syncDocument.Payload = document.DataAsJson;
                             sync.Metadata["FeedSync-DocumentClrType"] = document.Metadata["Raven-Clr-Type"];
                             Database.Put(sync.Key, null, JObject.FromObject(syncDocument), sync.Metadata, transaction);

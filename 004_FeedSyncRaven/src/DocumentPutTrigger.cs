@@ -101,7 +101,7 @@ namespace FeedSync.Raven
         /// Tries the logical call context first, then the HTTP user, then a thread principal with a
         /// non-empty name, and falls back to the machine name.
         /// </summary>
-        private static string GetCurrentUser()
+        internal static string GetCurrentUser()
         {
             var iPrincipal = (IPrincipal)System.Runtime.Remoting.Messaging.CallContext.LogicalGetData("User");
             if (iPrincipal != null)
