@@ -1,8 +1,5 @@
 namespace FeedSync.Raven
 {
-    using global::Raven.Client.Document;
-    using Newtonsoft.Json;
-
     #region Using Directives
 
     using System;
@@ -13,6 +10,7 @@ namespace FeedSync.Raven
     using global::Raven.Client.Document;
     using global::Raven.Client.Indexes;
     using global::Raven.Client.Linq;
+    using Newtonsoft.Json;
     using Newtonsoft.Json.Linq;
     using global::Raven.Database.Indexing;
 
