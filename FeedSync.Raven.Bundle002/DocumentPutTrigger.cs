@@ -72,13 +72,13 @@ namespace FeedSync.Raven
 		void CreateSync(string syncId, JObject document, JObject metadata, TransactionInformation transaction)
 		{
 			var sync = Sync<JObject>.Create(syncId, GetCurrentUser(), DateTimeOffset.UtcNow, document);
-			var syncMetaData = metadata.AsSyncMetadata();
+			var documentMetadata = metadata.AsSyncMetadata();
 			// Writes the sync id into the document's metadata, linking it to its record on later
 			// puts.
-			syncMetaData.SyncId = sync.Id;
+			documentMetadata.SyncId = sync.Id;
 			// A given sequence is carried into the first history entry.
-			if (syncMetaData.Sequence != null)
-				sync.History.First().Sequence = syncMetaData.Sequence.Value;
+			if (documentMetadata.Sequence != null)
+				sync.History.First().Sequence = documentMetadata.Sequence.Value;
 
 			var syncMetadata = new JObject();
 			syncMetadata.Add("Raven-Clr-Type", CreateSyncClrType(metadata.Value<string>("Raven-Clr-Type")));
@@ -87,9 +87,9 @@ namespace FeedSync.Raven
 
 		internal static string GetCurrentUser()
 		{
-			var logicalCallContext = (IPrincipal)CallContext.LogicalGetData("User");
-			if (logicalCallContext != null)
-				return logicalCallContext.Identity.Name;
+			var principal = (IPrincipal)CallContext.LogicalGetData("User");
+			if (principal != null)
+				return principal.Identity.Name;
 			if (HttpContext.Current != null && HttpContext.Current.User != null)
 				return HttpContext.Current.User.Identity.Name;
 			// Falls back to the machine name when no principal or name is found.

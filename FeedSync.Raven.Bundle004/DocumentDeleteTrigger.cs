@@ -38,19 +38,19 @@ namespace FeedSync.Raven
                     using (SyncContext.Enter())
                     {
                         var syncId = documentMetadata.SyncId;
-                        var sync = Database.Get(syncId, transaction);
+                        var syncDocument = Database.Get(syncId, transaction);
                         // A record that is gone has nothing left to mark.
-                        if (sync == null)
+                        if (syncDocument == null)
                             return;
-                        var syncDocument = sync.ToSync();
+                        var sync = syncDocument.ToSync();
 
                         // is not metadata update, we need to make the sync document into delete operation
                         if (documentMetadata.IsSyncUpdate == false)
                         {
-                            syncDocument = (JsonSync)syncDocument.Delete(DocumentPutTrigger.GetCurrentUser(), DateTime.UtcNow);
-                            syncDocument.Payload = document.DataAsJson;
-                            sync.Metadata["FeedSync-DocumentClrType"] = document.Metadata["Raven-Clr-Type"];
-                            Database.Put(sync.Key, null, JObject.FromObject(syncDocument), sync.Metadata, transaction);
+                            sync = (JsonSync)sync.Delete(DocumentPutTrigger.GetCurrentUser(), DateTime.UtcNow);
+                            sync.Payload = document.DataAsJson;
+                            syncDocument.Metadata["FeedSync-DocumentClrType"] = document.Metadata["Raven-Clr-Type"];
+                            Database.Put(syncDocument.Key, null, JObject.FromObject(sync), syncDocument.Metadata, transaction);
                         }
                     }
                 }

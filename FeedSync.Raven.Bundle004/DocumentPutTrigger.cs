@@ -63,15 +63,15 @@ namespace FeedSync.Raven
 
             if (documentMetadata.HasSyncId)
             {
-                var sync = Database.Get(documentMetadata.SyncId, transaction);
-                var syncDocument = sync.ToSync();
-                syncDocument = (JsonSync)syncDocument.Update(GetCurrentUser(), DateTime.UtcNow, false);
-                syncDocument.Payload = document;
+                var syncDocument = Database.Get(documentMetadata.SyncId, transaction);
+                var sync = syncDocument.ToSync();
+                sync = (JsonSync)sync.Update(GetCurrentUser(), DateTime.UtcNow, false);
+                sync.Payload = document;
 
-                Database.Put(sync.Key,
+                Database.Put(syncDocument.Key,
                              null,
-                             JObject.FromObject(syncDocument),
-                             sync.Metadata,
+                             JObject.FromObject(sync),
+                             syncDocument.Metadata,
                              transaction);
 
             }
@@ -80,18 +80,18 @@ namespace FeedSync.Raven
                 // A new sync record is keyed by a fresh GUID, and that key becomes the document's
                 // sync id.
                 var syncId = Guid.NewGuid().ToString();
-                var syncDocument = Sync<JObject>.Create(
+                var sync = Sync<JObject>.Create(
                     syncId,
                     GetCurrentUser(),
                     DateTime.UtcNow,
                     document
                     );
-                documentMetadata.SyncId = syncDocument.Id;
+                documentMetadata.SyncId = sync.Id;
 
                 var syncMetadata = new JObject { { "Raven-Clr-Type", CreateSyncClrType(metadata.Value<string>("Raven-Clr-Type")) } };
-                Database.Put(syncDocument.Id,
+                Database.Put(sync.Id,
                              null,
-                             JObject.FromObject(syncDocument),
+                             JObject.FromObject(sync),
                              syncMetadata,
                              transaction);
             }
@@ -103,10 +103,10 @@ namespace FeedSync.Raven
         /// </summary>
         internal static string GetCurrentUser()
         {
-            var iPrincipal = (IPrincipal)System.Runtime.Remoting.Messaging.CallContext.LogicalGetData("User");
-            if (iPrincipal != null)
+            var principal = (IPrincipal)System.Runtime.Remoting.Messaging.CallContext.LogicalGetData("User");
+            if (principal != null)
             {
-                return iPrincipal.Identity.Name;
+                return principal.Identity.Name;
             }
             if (HttpContext.Current != null && HttpContext.Current.User != null)
             {

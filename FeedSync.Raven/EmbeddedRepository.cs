@@ -178,11 +178,11 @@ namespace FeedSync.Raven
         {
             using (var session = this.Store.OpenSession())
             {
-                var changesQuery = this.strategy.SyncStore.QueryConflicts();
-                var changes = session.LuceneQuery<Sync<T>>(changesQuery.IndexName)
-                    .Where(changesQuery.WhereClause);
+                var conflictsQuery = this.strategy.SyncStore.QueryConflicts();
+                var conflicts = session.LuceneQuery<Sync<T>>(conflictsQuery.IndexName)
+                    .Where(conflictsQuery.WhereClause);
 
-                return changes.ToList();
+                return conflicts.ToList();
             }
         }
 
@@ -258,10 +258,10 @@ namespace FeedSync.Raven
         /// </summary>
         private void StoreSync(Sync<T> sync)
         {
-            using (var syncStore = this.Store.OpenSession())
+            using (var session = this.Store.OpenSession())
             {
-                syncStore.Store(sync);
-                syncStore.SaveChanges();
+                session.Store(sync);
+                session.SaveChanges();
             }
         }
     }

@@ -288,9 +288,9 @@ namespace FeedSync.Raven
                     .WaitForNonStaleResultsAsOfNow(strategy.Configuration.MaxIndexWait)
                     .Where(query.WhereClause);
 
-                foreach (var docMetadata in docsWithoutSync)
+                foreach (var document in docsWithoutSync)
                 {
-                    var syncMetadata = session.GetMetadataFor(docMetadata)
+                    var syncMetadata = session.GetMetadataFor(document)
                         .AsSyncMetadata();
                     syncMetadata.IsSyncUpdate = false;
                 }

@@ -190,11 +190,11 @@ namespace FeedSync.Raven
         {
             using (var session = this.Store.OpenSession())
             {
-                var changesQuery = this.strategy.SyncStore.QueryConflicts();
-                var changes = session.LuceneQuery<Sync<T>>(changesQuery.IndexName)
-                    .Where(changesQuery.WhereClause);
+                var conflictsQuery = this.strategy.SyncStore.QueryConflicts();
+                var conflicts = session.LuceneQuery<Sync<T>>(conflictsQuery.IndexName)
+                    .Where(conflictsQuery.WhereClause);
 
-                return changes.ToList();
+                return conflicts.ToList();
             }
         }
 
