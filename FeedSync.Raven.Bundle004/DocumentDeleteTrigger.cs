@@ -37,8 +37,7 @@ namespace FeedSync.Raven
                     // instead of treating the sync record as a user document.
                     using (SyncContext.Enter())
                     {
-                        var syncId = documentMetadata.SyncId;
-                        var syncDocument = Database.Get(syncId, transaction);
+                        var syncDocument = Database.Get(documentMetadata.SyncId, transaction);
                         // A record that is gone has nothing left to mark.
                         if (syncDocument == null)
                             return;

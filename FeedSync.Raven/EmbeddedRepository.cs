@@ -145,8 +145,7 @@ namespace FeedSync.Raven
         {
             using (var session = this.Store.OpenSession())
             {
-                var sync = session.Load<Sync<T>>(id);
-                return sync;
+                return session.Load<Sync<T>>(id);
             }
         }
 
@@ -179,10 +178,9 @@ namespace FeedSync.Raven
             using (var session = this.Store.OpenSession())
             {
                 var conflictsQuery = this.strategy.SyncStore.QueryConflicts();
-                var conflicts = session.LuceneQuery<Sync<T>>(conflictsQuery.IndexName)
-                    .Where(conflictsQuery.WhereClause);
-
-                return conflicts.ToList();
+                return session.LuceneQuery<Sync<T>>(conflictsQuery.IndexName)
+                    .Where(conflictsQuery.WhereClause)
+                    .ToList();
             }
         }
 

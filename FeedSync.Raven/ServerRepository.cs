@@ -157,8 +157,7 @@ namespace FeedSync.Raven
         {
             using (var session = this.Store.OpenSession())
             {
-                var sync = session.Load<Sync<T>>(id);
-                return sync;
+                return session.Load<Sync<T>>(id);
             }
         }
 
@@ -191,10 +190,9 @@ namespace FeedSync.Raven
             using (var session = this.Store.OpenSession())
             {
                 var conflictsQuery = this.strategy.SyncStore.QueryConflicts();
-                var conflicts = session.LuceneQuery<Sync<T>>(conflictsQuery.IndexName)
-                    .Where(conflictsQuery.WhereClause);
-
-                return conflicts.ToList();
+                return session.LuceneQuery<Sync<T>>(conflictsQuery.IndexName)
+                    .Where(conflictsQuery.WhereClause)
+                    .ToList();
             }
         }
 
@@ -221,8 +219,7 @@ namespace FeedSync.Raven
             var metadata = session.GetMetadataFor(payload).AsSyncMetadata();
             if (metadata.HasSyncId)
             {
-                var sync = session.Load<Sync<T>>(metadata.SyncId);
-                return sync;
+                return session.Load<Sync<T>>(metadata.SyncId);
             }
 
             // The document does not yet have the correct sync id - RavenDB does not import metadata like sync id
@@ -231,9 +228,7 @@ namespace FeedSync.Raven
             session.SaveChanges();
 
             metadata = session.GetMetadataFor(payload).AsSyncMetadata();
-            var newSync = session.Load<Sync<T>>(metadata.SyncId);
-
-            return newSync;
+            return session.Load<Sync<T>>(metadata.SyncId);
         }
 
         /// <summary>
