@@ -125,7 +125,7 @@ namespace FeedSync.Raven
             return new QueryInfo
             {
                 IndexName = new FeedSync_SyncByEtag().IndexName,
-                WhereClause = string.IsNullOrEmpty(sinceEtag) ? "" : "Etag:{" + sinceEtag + " TO NULL}"
+                WhereClause = EtagFilter(sinceEtag)
             };
         }
 
@@ -135,7 +135,7 @@ namespace FeedSync.Raven
             {
                 IndexName = new FeedSync_DocNoSync().IndexName,
                 WhereClause = string.IsNullOrEmpty(sinceEtag) ? RavenDocumentTypeFilter
-                    : RavenDocumentTypeFilter + " AND Etag:{" + sinceEtag + " TO NULL}"
+                    : RavenDocumentTypeFilter + " AND " + EtagFilter(sinceEtag)
             };
         }
 
@@ -144,7 +144,7 @@ namespace FeedSync.Raven
             return new QueryInfo
             {
                 IndexName = new FeedSync_DocByEtag().IndexName,
-                WhereClause = string.IsNullOrEmpty(sinceEtag) ? "" : "Etag:{" + sinceEtag + " TO NULL}"
+                WhereClause = EtagFilter(sinceEtag)
             };
         }
 
@@ -153,7 +153,7 @@ namespace FeedSync.Raven
             return new QueryInfo
             {
                 IndexName = new FeedSync_SyncDeleteByEtag().IndexName,
-                WhereClause = string.IsNullOrEmpty(sinceEtag) ? "" : "Etag:{" + sinceEtag + " TO NULL}"
+                WhereClause = EtagFilter(sinceEtag)
             };
         }
 
@@ -197,6 +197,14 @@ namespace FeedSync.Raven
         static string RavenDocumentTypeFilter
         {
             get { return "DocumentType:[[" + RavenQuery.Escape(typeof (T).ToRavenClrType()) + "]]"; }
+        }
+
+        /// <summary>
+        /// Documents written after the etag, or every document when there is none.
+        /// </summary>
+        static string EtagFilter(string sinceEtag)
+        {
+            return string.IsNullOrEmpty(sinceEtag) ? "" : "Etag:{" + sinceEtag + " TO NULL}";
         }
 
         #endregion
